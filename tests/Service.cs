@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace SyleRen.Tests
+{
+    // Runs the built service under the control stand-in, with the device stand-ins, as the README does.
+    sealed class Service : IDisposable
+    {
+        static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string ConfigFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            "Intel", new SyleRen().ServiceName, "data", "WoVconfig.xml");
+        public static readonly string ShippedConfig = File.ReadAllText(Path.Combine(Bin, "WoVconfig.xml"));
+
+        readonly string settings = Path.GetTempFileName();
+        readonly Process process = new Process();
+        readonly List<string> lines = new List<string>();
+        int next;
+
+        // Starts the service with the shipped settings, each of the given "Name=number" lines after them.
+        public Service(params string[] overrides)
+        {
+            File.WriteAllLines(settings, new[] { "WoVEnable=1", "DragonEnable=1", "MicJack=0", "LPALAvailabilityCheck=0" });
+            Set(overrides);
+            process.StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "ServiceControl.exe") + "\" \"" + Path.Combine(Bin, "SyleRen.exe") + "\"")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            };
+            process.StartInfo.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", "stubs", "lib"));
+            process.StartInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            process.StartInfo.EnvironmentVariables["MONO_MANAGED_WATCHER"] = "1";
+            process.StartInfo.EnvironmentVariables["STUB_SETTINGS"] = settings;
+            process.OutputDataReceived += (sender, e) =>
+            {
+                lock (lines)
+                {
+                    if (e.Data != null) lines.Add(e.Data);
+                    Monitor.PulseAll(lines);
+                }
+            };
+            process.Start();
+            process.StandardInput.AutoFlush = true;
+            process.BeginOutputReadLine();
+        }
+
+        // Writes the config file in the service's data folder, or deletes it when xml is null.
+        public static void Config(string xml)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
+            if (xml == null)
+                File.Delete(ConfigFile);
+            else
+                File.WriteAllText(ConfigFile, xml);
+        }
+
+        // Later lines win over earlier ones in the settings file.
+        public void Set(params string[] overrides)
+        {
+            File.AppendAllLines(settings, overrides);
+        }
+
+        public void Send(string control)
+        {
+            process.StandardInput.WriteLine(control);
+        }
+
+        // Waits for the next line that holds text, and returns the lines up to it.
+        public List<string> Expect(string text)
+        {
+            lock (lines)
+            {
+                int found;
+                while ((found = lines.FindIndex(next, line => line.Contains(text))) < 0)
+                {
+                    Assert.True(Monitor.Wait(lines, TimeSpan.FromSeconds(30)), "No \"" + text + "\" in:\n" + string.Join("\n", lines));
+                }
+                List<string> seen = lines.GetRange(next, found + 1 - next);
+                next = found + 1;
+                return seen;
+            }
+        }
+
+        public void Dispose()
+        {
+            process.StandardInput.Close(); // the end of input stops the service
+            if (!process.WaitForExit(30000)) process.Kill();
+            File.Delete(settings);
+        }
+    }
+}
