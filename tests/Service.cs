@@ -67,19 +67,22 @@ namespace SyleRen.Tests
             process.StandardInput.WriteLine(control);
         }
 
-        // Waits for the next line that holds text, and returns the lines up to it.
-        public List<string> Expect(string text)
+        // Waits for a line that holds each text in turn, and returns the lines up to the last of them.
+        public List<string> Expect(params string[] texts)
         {
             lock (lines)
             {
-                int found;
-                while ((found = lines.FindIndex(next, line => line.Contains(text))) < 0)
+                int start = next;
+                foreach (string text in texts)
                 {
-                    Assert.True(Monitor.Wait(lines, TimeSpan.FromSeconds(30)), "No \"" + text + "\" in:\n" + string.Join("\n", lines));
+                    int found;
+                    while ((found = lines.FindIndex(next, line => line.Contains(text))) < 0)
+                    {
+                        Assert.True(Monitor.Wait(lines, TimeSpan.FromSeconds(30)), "No \"" + text + "\" in:\n" + string.Join("\n", lines));
+                    }
+                    next = found + 1;
                 }
-                List<string> seen = lines.GetRange(next, found + 1 - next);
-                next = found + 1;
-                return seen;
+                return lines.GetRange(start, next - start);
             }
         }
 

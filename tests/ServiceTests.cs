@@ -13,9 +13,10 @@ namespace SyleRen.Tests
             Service.Config(Service.ShippedConfig);
         }
 
-        static string ConfigNaming(string speechApplication)
+        // The shipped config file with element in place of its empty SpeechApplicationEXE element.
+        static string ConfigWith(string element)
         {
-            return Service.ShippedConfig.Replace("<SpeechApplicationEXE>", "<SpeechApplicationEXE>" + speechApplication);
+            return Service.ShippedConfig.Replace("<SpeechApplicationEXE></SpeechApplicationEXE>", element);
         }
 
         [Fact]
@@ -23,12 +24,8 @@ namespace SyleRen.Tests
         {
             using (var service = new Service())
             {
-                service.Expect("OnStart: By default");
-                service.Expect("LPALEnable: LPAL on");
-                service.Expect("UpdateDriver: driver updated");
-                service.Expect("LPALDisable: LPAL off");
-                service.Expect("EnableWoV: LPAL enable.");
-                service.Expect("LPALEnable: LPAL on");
+                service.Expect("OnStart: By default", "LPALEnable: LPAL on", "UpdateDriver: driver updated", "LPALDisable: LPAL off",
+                    "EnableWoV: LPAL enable.", "LPALEnable: LPAL on");
             }
         }
 
@@ -40,8 +37,7 @@ namespace SyleRen.Tests
         {
             using (var service = new Service(setting))
             {
-                service.Expect(reason);
-                service.Expect(result);
+                service.Expect(reason, result);
                 service.Send("stop");
                 Assert.DoesNotContain("LPALEnable: LPAL on", service.Expect("OnStop.").Skip(1));
             }
@@ -54,11 +50,8 @@ namespace SyleRen.Tests
             {
                 service.Expect("CallbackRegistration: callback registered");
                 service.Send("stop");
-                service.Expect("OnStop.");
-                service.Expect("NotificationUnregistration: notification client unregistered");
-                service.Expect("NotificationDelete: notification client deleted");
-                service.Expect("LPALDisable: LPAL off");
-                service.Expect("CallbackUnregistration: callback unregistered");
+                service.Expect("OnStop.", "NotificationUnregistration: notification client unregistered",
+                    "NotificationDelete: notification client deleted", "LPALDisable: LPAL off", "CallbackUnregistration: callback unregistered");
             }
         }
 
@@ -86,13 +79,10 @@ namespace SyleRen.Tests
                 service.Expect("CallbackRegistration: callback registered");
                 service.Set("MicJack=1");
                 service.Send("192");
-                service.Expect("OnCustomCommand: Default microphone change is detected.");
-                service.Expect("LPALDisable: LPAL off");
-                service.Expect("HPALEnable: HPAL on");
+                service.Expect("OnCustomCommand: Default microphone change is detected.", "LPALDisable: LPAL off", "HPALEnable: HPAL on");
                 service.Set("MicJack=0");
                 service.Send("192");
-                service.Expect("HPALTerminate: HPAL off");
-                service.Expect("LPALEnable: LPAL on");
+                service.Expect("HPALTerminate: HPAL off", "LPALEnable: LPAL on");
             }
         }
 
@@ -105,8 +95,7 @@ namespace SyleRen.Tests
             {
                 service.Expect("HPALEnable: HPAL on");
                 service.Send("190");
-                service.Expect(reason);
-                service.Expect(result);
+                service.Expect(reason, result);
             }
         }
 
@@ -116,31 +105,29 @@ namespace SyleRen.Tests
             string name = "spk" + Process.GetCurrentProcess().Id;
             string program = Path.Combine(Path.GetTempPath(), name);
             File.Copy("/bin/sleep", program, true);
-            Service.Config(ConfigNaming(name));
+            Service.Config(ConfigWith("<SpeechApplicationEXE>" + name + "</SpeechApplicationEXE>"));
             using (Process application = Process.Start(program, "60"))
             using (var service = new Service("DragonEnable=0"))
             {
                 service.Expect("EnableWoV: LPAL enable.");
                 service.Send("191");
-                service.Expect("CallbackRegisterOrExitedEventCreate: Exited event create SUCCESS. Callback unregister.");
-                service.Expect("CallbackUnregistration: callback unregistered");
+                service.Expect("CallbackRegisterOrExitedEventCreate: Exited event create SUCCESS. Callback unregister.",
+                    "CallbackUnregistration: callback unregistered");
                 service.Set("DragonEnable=1");
                 application.Kill();
-                service.Expect("processSpeechMaster_Exited");
-                service.Expect("CallbackRegistration: callback registered");
+                service.Expect("processSpeechMaster_Exited", "CallbackRegistration: callback registered");
             }
             File.Delete(program);
         }
 
         [Theory]
-        [InlineData("", "Register empty callback", true)]
-        [InlineData("spkNotRunning", "Register callback after launching Speech Master Application.", true)]
+        [InlineData("<SpeechApplicationEXE></SpeechApplicationEXE>", "Register empty callback", true)]
+        [InlineData("<SpeechApplicationEXE>spkNotRunning</SpeechApplicationEXE>", "Register callback after launching Speech Master Application.", true)]
+        [InlineData("", "XML file has problem.", false)]
         [InlineData(null, "XML file doesn't exist.", false)]
-        [InlineData("<", "XML file has problem.", false)]
-        public void CallbackWithoutRunningSpeechApplication(string speechApplication, string reason, bool registered)
+        public void CallbackWithoutRunningSpeechApplication(string element, string reason, bool registered)
         {
-            Service.Config(speechApplication == null ? null : speechApplication == "<"
-                ? Service.ShippedConfig.Replace("SpeechApplicationEXE", "Other") : ConfigNaming(speechApplication));
+            Service.Config(element == null ? null : ConfigWith(element));
             using (var service = new Service("DragonEnable=0"))
             {
                 service.Expect("EnableWoV: LPAL enable.");
@@ -158,14 +145,10 @@ namespace SyleRen.Tests
             {
                 service.Expect("HPALEnable: HPAL on");
                 service.Send("193");
-                service.Expect("OnCustomCommand: Suspend.");
-                service.Expect("HPALTerminate: HPAL off");
-                service.Expect("LPALEnable: LPAL on");
-                service.Expect("CallbackRegistration: callback registered");
+                service.Expect("OnCustomCommand: Suspend.", "HPALTerminate: HPAL off", "LPALEnable: LPAL on",
+                    "CallbackRegistration: callback registered");
                 service.Send("194");
-                service.Expect("OnCustomCommand: Resume.");
-                service.Expect("LPALDisable: LPAL off");
-                service.Expect("HPALEnable: HPAL on");
+                service.Expect("OnCustomCommand: Resume.", "LPALDisable: LPAL off", "HPALEnable: HPAL on");
             }
         }
 
@@ -177,13 +160,11 @@ namespace SyleRen.Tests
                 service.Expect("CallbackUnregistration: callback unregistered");
                 service.Set("WoVEnable=1");
                 service.Send("logon");
-                service.Expect("OnSessionChange: WoV was enabled at last session.");
-                service.Expect("LPALEnable: LPAL on");
+                service.Expect("OnSessionChange: WoV was enabled at last session.", "LPALEnable: LPAL on");
                 service.Set("WoVEnable=0");
                 service.Send("logon");
-                service.Expect("OnSessionChange: WoV was disabled at last session.");
-                service.Expect("LPALDisable: LPAL off");
-                service.Expect("CallbackUnregistration: callback unregistered");
+                service.Expect("OnSessionChange: WoV was disabled at last session.", "LPALDisable: LPAL off",
+                    "CallbackUnregistration: callback unregistered");
             }
         }
     }
