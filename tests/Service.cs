@@ -11,9 +11,10 @@ namespace SyleRen.Tests
     sealed class Service : IDisposable
     {
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string Root = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", ".."));
         public static readonly string ConfigFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "Intel", new SyleRen().ServiceName, "data", "WoVconfig.xml");
-        public static readonly string ShippedConfig = File.ReadAllText(Path.Combine(Bin, "WoVconfig.xml"));
+        public static readonly string ShippedConfig = File.ReadAllText(Path.Combine(Root, "src", "WoVconfig.xml"));
 
         readonly string settings = Path.GetTempFileName();
         readonly Process process = new Process();
@@ -23,13 +24,13 @@ namespace SyleRen.Tests
         // Starts the service with the shipped settings, each of the given "Name=number" lines after them.
         public Service(params string[] overrides)
         {
-            File.WriteAllLines(settings, new[] { "WoVEnable=1", "DragonEnable=1", "MicJack=0", "LPALAvailabilityCheck=0" });
+            File.Copy(Path.Combine(Root, "stubs", "settings.txt"), settings, true);
             Set(overrides);
             process.StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "ServiceControl.exe") + "\" \"" + Path.Combine(Bin, "SyleRen.exe") + "\"")
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
             };
-            process.StartInfo.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", "stubs", "lib"));
+            process.StartInfo.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Root, "stubs", "lib");
             process.StartInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             process.StartInfo.EnvironmentVariables["MONO_MANAGED_WATCHER"] = "1";
             process.StartInfo.EnvironmentVariables["STUB_SETTINGS"] = settings;
