@@ -214,7 +214,8 @@ namespace SyleRen
                                         try
                                         {
                                             bool bFileExists = false;
-                                            foreach (var file in SafeFileEnumerator.EnumerateFiles(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)), sSpeechApplicationEXE + ".exe", SearchOption.AllDirectories))
+                                            foreach (var file in SafeFileEnumerator.EnumerateFiles(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), sSpeechApplicationEXE + ".exe", SearchOption.AllDirectories)
+                                                .Concat(SafeFileEnumerator.EnumerateFiles(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), sSpeechApplicationEXE + ".exe", SearchOption.AllDirectories)))
                                             {
                                                 bFileExists = true;
                                                 sGeniePath = "\"" + file + "\"";
