@@ -330,6 +330,8 @@ namespace SyleRen
                 {
                     Log("EnableWoV: Microphone enumeration FAILED. Disable WoV temporarily.");
                     DisableWoV();
+                    bIsHPALOn = false;
+                    bIsLPALOn = false;
                 }
             }
             catch (Exception ex)
