@@ -191,6 +191,7 @@ namespace SyleRen
                                 {
                                     Log("CallbackRegisterOrExitedEventCreate: Speech Master Application is running.");
 
+                                    RemoveSpeechMasterExitedEvent();
                                     processesSpeechMaster = Process.GetProcessesByName(sSpeechApplicationEXE);
                                     if (processesSpeechMaster.Count() > 0)
                                     {
@@ -274,6 +275,10 @@ namespace SyleRen
                 {
                     Log("RemoveSpeechMasterExitedEvent: Exited event remove.");
                     processesSpeechMaster.First().Exited -= new EventHandler(processSpeechMaster_Exited);
+                }
+                foreach (Process process in processesSpeechMaster)
+                {
+                    process.Dispose();
                 }
             }
         }
