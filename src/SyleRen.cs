@@ -437,6 +437,7 @@ namespace SyleRen
 
                 if (LPALAvailabilityCheck() == 0)
                 {
+                    configWatcher.Dispose();
                     if (pNotifier != IntPtr.Zero)
                     {
                         NotificationUnregistration(pNotifier);
