@@ -35,7 +35,7 @@ namespace SyleRen
                 try
                 {
                     var dirs = Enumerable.Empty<string>();
-                    if (searchOpt == System.IO.SearchOption.AllDirectories)
+                    if (searchOpt == SearchOption.AllDirectories)
                     {
                         dirs = Directory.EnumerateDirectories(parentDirectory).SelectMany(x => EnumerateDirectories(x, searchPattern, searchOpt));
                     }
@@ -52,7 +52,7 @@ namespace SyleRen
                 try
                 {
                     var dirs = Enumerable.Empty<string>();
-                    if (searchOpt == System.IO.SearchOption.AllDirectories)
+                    if (searchOpt == SearchOption.AllDirectories)
                     {
                         dirs = Directory.EnumerateDirectories(path).SelectMany(x => EnumerateFiles(x, searchPattern, searchOpt));
                     }
