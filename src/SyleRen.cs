@@ -128,8 +128,7 @@ namespace SyleRen
             try
             {
                 Log("ConfigFileChanged");
-                int iLPALEnablementCheck = LPALEnablementCheck();
-                if (iLPALEnablementCheck == 1)
+                if (LPALEnablementCheck() == 1)
                 {
                     UpdateDriver();
                 }
